@@ -93,10 +93,10 @@ namespace MyNewService
                     string responseString = bEnc ? JSONP2(callback) : JSONP(callback);
                     byte[] buffer = Encoding.UTF8.GetBytes(responseString);
 
+                    context.Response.StatusCode = 200;
                     context.Response.ContentLength64 = buffer.Length;
                     Stream output = context.Response.OutputStream;
                     output.Write(buffer, 0, buffer.Length);
-                    context.Response.StatusCode = 200;
 
                     context.Response.OutputStream.Flush();
                 }
