@@ -56,15 +56,17 @@ namespace MyNewService
                         {
                             process.WaitForExit();
                         }
-                        else
+                        else if (!process.WaitForExit(seconds * 1000))
                         {
-                            process.WaitForExit(seconds);
+                            // 超时不再等待输出
+                            return result;
                         }
                         result = process.StandardOutput.ReadToEnd();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    Log.LogInfo("[command Exception_]:" + e.ToString());
                 }
                 finally
                 {

@@ -28,7 +28,11 @@ namespace MyNewService
         public void Stop()
         {
             ServerThread_.Abort();
-            Listener_.Stop();
+            // 监听线程可能尚未创建监听器
+            if (Listener_ != null)
+            {
+                Listener_.Stop();
+            }
         }
 
         private void Listen()
@@ -47,11 +51,14 @@ namespace MyNewService
                 Listener_ = new HttpListener();
                 // "*"监听所有ip
                 Listener_.Prefixes.Add("http://*:" + Port_ + "/login/");
+                // 客户端提前断开时写响应的异常不抛出,以免退出监听
+                Listener_.IgnoreWriteExceptions = true;
                 // 启动监听器
                 Listener_.Start();
             }
-            catch (HttpListenerException)
+            catch (Exception e)
             {
+                Log.LogInfo("[HttpListener Exception_]:" + e.ToString());
                 return;
             }
 

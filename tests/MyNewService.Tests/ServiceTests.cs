@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -174,6 +175,19 @@ namespace MyNewService.Tests
         {
             Assert.Equal(404, Get(port_, "").Item1);
             Assert.Equal(404, Get(port_, "?callback=alert(1)").Item1);
+            Assert.Equal(200, Get(port_, "?callback=cb").Item1);
+            // Clients that send their request and reset the connection before the answer
+            for (int i = 0; i < 10; i++)
+            {
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    socket.LingerState = new LingerOption(true, 0);
+                    socket.Connect("127.0.0.1", port_);
+                    socket.Send(Encoding.ASCII.GetBytes("GET /login/?callback=cb HTTP/1.1\r\nHost: x\r\n\r\n"));
+                }
+            }
+            // Let the service take those requests before the next one
+            Thread.Sleep(500);
             Assert.Equal(200, Get(port_, "?callback=cb").Item1);
         }
     }
