@@ -44,13 +44,13 @@ namespace MyNewService
             if (singleton == null)
             {
                 singleton = new Services("Winmgmt");
-                singleton.CheckServerState();
+                singleton.CheckServiceState();
             }
 
             return singleton;
         }
 
-        public void CheckServerState()
+        public void CheckServiceState()
         {
             Log.LogInfo("=========================【Services】【START】=========================");
             Log.LogInfo("[serviceName_]:" + serviceName_);
@@ -69,7 +69,7 @@ namespace MyNewService
                         Log.LogInfo("服务没启动");
                         try
                         {
-                            this.StarService();
+                            this.StartService();
                         }
                         catch (Exception ex)
                         {
@@ -86,7 +86,7 @@ namespace MyNewService
             Log.LogInfo("=========================【Services】【END】=========================");
         }
 
-        private void StarService()
+        private void StartService()
         {
             if (this.ServiceIsExisted())
             {
