@@ -66,9 +66,9 @@ namespace MyNewService
         {
             VersionFingerprint versionFingerprint = new VersionFingerprint();
 
-            // className_[FingerprintX_X_X]
-            string className_ = "Fingerprint" + version.Replace(".", "_");
-            string fingerprint = InvokeMember(className_);
+            // className[FingerprintX_X_X]
+            string className = "Fingerprint" + version.Replace(".", "_");
+            string fingerprint = InvokeMember(className);
             Log.LogInfo("[version]:" + version + "\n[fingerprint]:"+ fingerprint);
 
             versionFingerprint.version = version;
@@ -83,8 +83,6 @@ namespace MyNewService
             string classFullName = namespaceName + "." + className;
             // [GetFingerprint]
             string methodName = "GetFingerprint";
-            // [fingerprint]
-            string fingerprint = string.Empty;
 
             // 同一程序集的不同class
             Assembly asm = Assembly.GetExecutingAssembly();
@@ -93,8 +91,7 @@ namespace MyNewService
             // 获取[classFullName]的Type
             Type type = asm.GetType(classFullName);
             // [methodName]用[classFullName]实例执行
-            fingerprint = (string)type.InvokeMember(methodName, BindingFlags.InvokeMethod, null, obj, null);
-            return fingerprint;
+            return (string)type.InvokeMember(methodName, BindingFlags.InvokeMethod, null, obj, null);
         }
 
         //需要导入System.Runtime.Serialization.Json
