@@ -17,7 +17,6 @@ namespace MyNewService
         public int Port
         {
             get { return Port_; }
-            private set { }
         }
         // Constructor
         public SimpleHTTPServer()
